@@ -539,6 +539,7 @@ namespace WebAPI.Controllers
         public bool DEV_Update([FromBody] MQTT_Objects MQTT_Object)
         {
             Log.ForContext<ralnonoServerController>().Debug("DEV_Update {DeviceName} {Status}", MQTT_Object.Device_name, MQTT_Object.Status);
+            GetManagerForUserID("RALNONO").DEV_Update(MQTT_Object.Device_name, MQTT_Object.Status);
 
             return true;
         }
@@ -547,6 +548,7 @@ namespace WebAPI.Controllers
         public bool DEV_Update(string DeviceName, string Status)
         {
             Log.ForContext<ralnonoServerController>().Debug("DEV_Update {DeviceName} {Status}", DeviceName, Status);
+            GetManagerForUserID("RALNONO").DEV_Update(DeviceName, Status);
 
             return true;
         }
