@@ -28,6 +28,12 @@ namespace ralnonoServer.Tests
         {
             builder.UseSetting("DataDir", DataDir);
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            Directory.Delete(DataDir, true);
+        }
     }
 
     public class ServerTests : IClassFixture<Server>
