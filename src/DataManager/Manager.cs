@@ -53,6 +53,16 @@ namespace DataManager
             }
         }
 
+        private static T Add<T>(T item) where T : class
+        {
+            using (var db = new RalnonoContext())
+            {
+                db.Add(item);
+                db.SaveChanges();
+                return item;
+            }
+        }
+
         private static TResult Query<TResult>(Func<RalnonoContext, TResult> query)
         {
             using (var db = new RalnonoContext())
@@ -204,12 +214,11 @@ namespace DataManager
         #region Corona
         public bool CreateCoronaInfo(string KundenID, string TischName, Guid TischID, string Anrede, string Vorname, string Name, string Strasse, string Plz, string Ort, string Telefon, string Email, int AnzPers, bool SaveDataforAdvertisement)
         {
-            Guid id = Guid.NewGuid();
-            AddUpdate(new CoronaInfo
+            Add(new CoronaInfo
             {
-                ID = id, KundenID = KundenID, TischName = TischName, TischID = TischID, Anrede = Anrede, Vorname = Vorname, Name = Name,
+                ID = Guid.NewGuid(), KundenID = KundenID, TischName = TischName, TischID = TischID, Anrede = Anrede, Vorname = Vorname, Name = Name,
                 Strasse = Strasse, Plz = Plz, Ort = Ort, Telefon = Telefon, Email = Email, AnzPers = AnzPers, SaveDataforAdvertisement = SaveDataforAdvertisement, Kommt = DateTime.Now
-            }, id);
+            });
             return true;
         }
 
@@ -242,7 +251,7 @@ namespace DataManager
             ci.TischName = TischName2;
             ci.Kommt = DateTime.Now;
             ci.Geht = null;
-            return AddUpdate(ci, ci.ID).ID;
+            return Add(ci).ID;
         }
 
         // Doppelte: gleicher Kunde, Tisch, Vor- und Nachname am selben Tag, ohne den frühesten
@@ -430,8 +439,7 @@ namespace DataManager
 
         public GS_KdKarte GS_CreateNew(string Token, string KundenNummer, decimal Wert)
         {
-            string id = Guid.NewGuid().ToString();
-            return ID_ValidToken(Token, KundenNummer) ? AddUpdate(new GS_KdKarte { ID = id, KundenNummer = KundenNummer, Wert = Wert }, id) : null;
+            return ID_ValidToken(Token, KundenNummer) ? Add(new GS_KdKarte { ID = Guid.NewGuid().ToString(), KundenNummer = KundenNummer, Wert = Wert }) : null;
         }
 
         public GS_KdKarte GS_Get(string Token, string KundenNummer, string GutscheinID)
