@@ -32,7 +32,11 @@ namespace ralnonoServer.Tests
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
-            Directory.Delete(DataDir, true);
+            // DisposeAsync ruft Dispose ein zweites Mal
+            if (Directory.Exists(DataDir))
+            {
+                Directory.Delete(DataDir, true);
+            }
         }
     }
 
