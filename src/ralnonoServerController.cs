@@ -471,8 +471,8 @@ namespace WebAPI.Controllers
         // ################
         // GastroSecure Kundencontroller
         // Erstellen eines Tokens für einen Nutzer
-        [HttpGet("ID_Login/{KundenNummer}/{Password}")]
-        public string ID_Login(string KundenNummer, string Password)
+        [HttpPost("ID_Login/{KundenNummer}")]
+        public string ID_Login(string KundenNummer, [FromBody] string Password)
         {
             Log.ForContext<ralnonoServerController>().Debug("ID_Login {User}", KundenNummer);
             return GetManagerForUserID(KundenNummer).ID_Login(KundenNummer, Password);

@@ -60,6 +60,7 @@ namespace ralnonoServer.Tests
 
         private Task<Kunde> NewKunde(string nr) => Post<Kunde>("AddUpdateKunde", new Kunde { RALNONOKundenID = nr, KundenDaten = new KundenDaten { Name = "Wirt" }, Passwort = "pw" });
         private Task<Kasse> NewKasse(string nr, Guid kundenID) => Post<Kasse>("AddUpdateKasse", new Kasse { KassenID = nr, Name = "Theke", KundenID = kundenID });
+        private Task<string> LoginAs(string nr, string passwort) => Post<string>($"ID_Login/{nr}", passwort);
         private Task<List<CoronaInfo>> CoronaList(string kd, bool nurOffene) => Get<List<CoronaInfo>>($"GetCoronaInfoList/{kd}/{nurOffene}");
         private Task<bool> NewGast(string kd, Guid tisch, string vorname) => Get<bool>($"CreateCoronaInfo/{kd}/T1/{tisch}/Herr/{vorname}/Muster/Weg 1/12345/Ort/0123/a@b.de/2/false");
 
@@ -80,7 +81,7 @@ namespace ralnonoServer.Tests
         public async Task ResetManagerDropsLoginsButKeepsData()
         {
             await NewKunde("K2");
-            string token = await Get<string>("ID_Login/K2/pw");
+            string token = await LoginAs("K2", "pw");
             Assert.True(await Get<bool>("ResetManager/K2"));
             Assert.False(await Get<bool>($"ID_ValidToken/{token}/K2"));
             Assert.NotNull(await Get<Kunde>("GetKundeByRALNONOKdNr/K2"));
@@ -275,8 +276,10 @@ namespace ralnonoServer.Tests
         public async Task Login()
         {
             await NewKunde("K17");
-            Assert.Equal("", await Get<string>("ID_Login/K17/falsch"));
-            string token = await Get<string>("ID_Login/K17/pw");
+            Assert.Equal("", await LoginAs("K17", "falsch"));
+            // das Passwort steht nicht in der URL
+            Assert.False((await server.Client.GetAsync("ID_Login/K17/pw")).IsSuccessStatusCode);
+            string token = await LoginAs("K17", "pw");
             Assert.True(await Get<bool>($"ID_ValidToken/{token}/K17"));
             Assert.True(await Get<bool>($"ID_Logout/{token}/K17"));
             Assert.False(await Get<bool>($"ID_ValidToken/{token}/K17"));
@@ -289,13 +292,13 @@ namespace ralnonoServer.Tests
             await NewKunde("K18");
             await NewKunde("K18b");
             Assert.Null(await Get<GS_KdKarte>("GS_CreateNew/ungueltig/K18/10"));
-            string token = await Get<string>("ID_Login/K18/pw");
+            string token = await LoginAs("K18", "pw");
             GS_KdKarte karte = await Get<GS_KdKarte>($"GS_CreateNew/{token}/K18/10.5");
             karte.Wert = 4;
             Assert.Equal(4, (await Post<GS_KdKarte>($"GS_Update/{token}/K18", karte)).Wert);
             Assert.Equal(4, (await Get<GS_KdKarte>($"GS_Get/{token}/K18/{karte.ID}")).Wert);
             Assert.Single(await Get<List<GS_KdKarte>>($"GS_GetList/{token}/K18"));
-            string fremd = await Get<string>("ID_Login/K18b/pw");
+            string fremd = await LoginAs("K18b", "pw");
             Assert.Null(await Get<GS_KdKarte>($"GS_Get/{fremd}/K18b/{karte.ID}"));
         }
 
