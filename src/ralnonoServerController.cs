@@ -18,9 +18,8 @@ namespace WebAPI.Controllers
 
         public ralnonoServerController()
         {
-            if (!initialized)
+            if (!Interlocked.Exchange(ref initialized, true))
             {
-                initialized = true;
                 SerilogHelper.CreateLogger();
                 Log.ForContext<ralnonoServerController>().Debug("\n" +
                     "\n" +
@@ -62,6 +61,7 @@ namespace WebAPI.Controllers
                     {
                         Log.ForContext<ralnonoServerController>().Error( x, "GetManagerForUserID");
                         Console.WriteLine(x.Message);
+                        throw;
                     }
                 }
 
