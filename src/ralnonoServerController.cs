@@ -204,13 +204,13 @@ namespace WebAPI.Controllers
         [HttpGet("QuickSplitTable/{CoronaID}/{TischID2}/{TischName2}")]
         public Guid  QuickSplitTable(Guid CoronaID, Guid TischID2, string TischName2)
         {
-            Log.ForContext<ralnonoServerController>().Debug("QuickSplitTablet CoronaID {CoronaID} auf {TischID2} = {TischName2}", CoronaID, TischID2, TischName2);
+            Log.ForContext<ralnonoServerController>().Debug("QuickSplitTable CoronaID {CoronaID} auf {TischID2} = {TischName2}", CoronaID, TischID2, TischName2);
             return GetManagerForUserID("RALNONO").QuickSplitTable(CoronaID, TischID2, TischName2);
         }
         [HttpGet("QuickSplitTable/{KundenID}/{CoronaID}/{TischID2}/{TischName2}")]
         public Guid QuickSplitTable(string KundenID, Guid CoronaID, Guid TischID2, string TischName2)
         {
-            Log.ForContext<ralnonoServerController>().Debug("QuickSplitTablet CoronaID {CoronaID} auf {TischID2} = {TischName2}", CoronaID, TischID2, TischName2);
+            Log.ForContext<ralnonoServerController>().Debug("QuickSplitTable CoronaID {CoronaID} auf {TischID2} = {TischName2}", CoronaID, TischID2, TischName2);
             return GetManagerForUserID(KundenID).QuickSplitTable(CoronaID, TischID2, TischName2);
         }
 
@@ -310,7 +310,7 @@ namespace WebAPI.Controllers
         [HttpGet("GetKasseByRALNONOKsNr/{RALNONOKsNr}")]
         public Kasse GetKasseByRALNONOKsNr(string RALNONOKsNr)
         {
-            Log.ForContext<ralnonoServerController>().Debug("{RALNONOKdNr} GetKasseByRALNONOKsNr", RALNONOKsNr);
+            Log.ForContext<ralnonoServerController>().Debug("{RALNONOKsNr} GetKasseByRALNONOKsNr", RALNONOKsNr);
             return GetManagerForUserID("RALNONO").GetKasseByRALNONOKsNr(RALNONOKsNr);
         }
 
@@ -330,7 +330,7 @@ namespace WebAPI.Controllers
             return GetManagerForUserID("RALNONO").DeleteKasseByID(ID);
         }
 
-        // 3. Modulverwaltung
+        // Modulverwaltung
         [HttpGet("GetModuleByID/{mID}")]
         public Modul GetModuleByID(Guid mID)
         {
